@@ -70,6 +70,12 @@ namespace Example
             Plugin.Instance.CharacterById(playerId).Set("dead", true);
         }
 
+        /// <summary>Puts the local player on the staff's heal cooldown.</summary>
+        public static void OnCooldown()
+        {
+            Player.m_localPlayer.GetSEMan().AddStatusEffect("healstaff_cooldown".GetStableHashCode());
+        }
+
         /// <summary>The local player attacks with that weapon, and the attack triggers.</summary>
         public static void Cast(string weapon = Staff)
         {
@@ -102,7 +108,7 @@ namespace Example
             States();
 
             Host.Down(2L, 60d);
-            Player.m_localPlayer.GetSEMan().AddStatusEffect("healstaff_cooldown".GetStableHashCode());
+            Host.OnCooldown();
             Console.WriteLine("Player 2 is downed again. Cast 2: the staff, on the heal cooldown.");
             Host.Cast();
             States();

@@ -46,11 +46,6 @@ namespace Tests
             return zdo;
         }
 
-        private static void OnCooldown()
-        {
-            Player.m_localPlayer.GetSEMan().AddStatusEffect("healstaff_cooldown".GetStableHashCode());
-        }
-
         private static void AssertLife(Life life, params long[] ids)
         {
             foreach (long id in ids) Assert.Equal(life, Engine.Get(id).Life);
@@ -119,7 +114,7 @@ namespace Tests
 
             // On the staff's heal cooldown the next cast revives nobody.
             Host.Down(2L, 60d);
-            OnCooldown();
+            Host.OnCooldown();
             Host.Cast();
             AssertLife(Life.Downed, 2L);
         }
@@ -132,7 +127,7 @@ namespace Tests
         {
             Start(cfg);
             Victim(2L, 3f, 60d);
-            if (onCooldown) OnCooldown();
+            if (onCooldown) Host.OnCooldown();
             Host.Cast(weapon);
             AssertLife(victim, 2L);
         }
