@@ -155,8 +155,8 @@ namespace VikingRevivalExtras
             if (rt == null) return;
             float halfHeight = rt.rect.height * Mathf.Abs(rt.localScale.y) * 0.5f;
             // Margin of 12 root units, as a fraction of the root height.
-            float onePixel = 12f / rootHeight;
-            float bottomMin = halfHeight / rootHeight + onePixel;
+            float margin = 12f / rootHeight;
+            float bottomMin = halfHeight / rootHeight + margin;
             float topMax = 1f - bottomMin;
             if (bottomMin <= topMax) y = Mathf.Clamp(y, bottomMin, topMax);
             var anchor = new Vector2(rt.anchorMin.x, y);
