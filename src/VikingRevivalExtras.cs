@@ -53,8 +53,8 @@ namespace VikingRevivalExtras
         private ConfigEntry<float> downedHeight, respawnHeight, rescuerHeight;
 
         // ---------------- Staff of Healing ----------------
-        private const string StaffName = "$bmp_staffheal";   // m_shared.m_name of the staff
-        private const string StaffCooldown = "healstaff_cooldown";
+        internal const string StaffName = "$bmp_staffheal";   // m_shared.m_name of the staff
+        internal const string StaffCooldown = "healstaff_cooldown";
         private const string AoePrefab = "BMP_Staff_Heal_AOE"; // staff heal area prefab
         private const string RpcRequest = "VRX_StaffRevive";  // client -> server (routed)
         private const string RpcResult = "VRX_StaffReviveResult"; // server -> caster (routed, count-only)
@@ -284,7 +284,7 @@ namespace VikingRevivalExtras
             var inst = ExtrasPlugin.Instance; // Unity overloads == null on the ExtrasPlugin singleton
             if (inst == null || attack == null) return false;
             var weapon = attack.GetWeapon();
-            if (weapon == null || weapon.m_shared == null || weapon.m_shared.m_name != "$bmp_staffheal") return false;
+            if (weapon == null || weapon.m_shared == null || weapon.m_shared.m_name != ExtrasPlugin.StaffName) return false;
             player = FCharacter.GetValue(attack) as Player;
             return player && player == Player.m_localPlayer;
         }
@@ -294,7 +294,7 @@ namespace VikingRevivalExtras
         {
             __state = false;
             if (!IsLocalStaffCast(__instance, out var player)) return;
-            bool onCooldown = player.GetSEMan().HaveStatusEffect("healstaff_cooldown".GetStableHashCode());
+            bool onCooldown = player.GetSEMan().HaveStatusEffect(ExtrasPlugin.StaffCooldown.GetStableHashCode());
             __state = !(onCooldown && ExtrasPlugin.Instance.staffRespectCooldown.Value);
         }
 
