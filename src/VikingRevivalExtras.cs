@@ -183,8 +183,7 @@ namespace VikingRevivalExtras
         // ---- LOCAL cast: ask the server to revive around the caster ----
         internal static void OnStaffCast(Player caster, float radius)
         {
-            var me = Instance;
-            if (me == null || ZRoutedRpc.instance == null || !ZNet.instance || !caster) return;
+            if (Instance == null || ZRoutedRpc.instance == null || !ZNet.instance || !caster) return;
 
             long server = ZNet.instance.IsServer() ? ZNet.GetUID() : (ZNet.instance.GetServerPeer()?.m_uid ?? 0L);
             if (server == 0L) return;
@@ -281,8 +280,8 @@ namespace VikingRevivalExtras
         private static bool IsLocalStaffCast(Attack attack, out Player player)
         {
             player = null;
-            var inst = ExtrasPlugin.Instance; // Unity overloads == null on the ExtrasPlugin singleton
-            if (inst == null || attack == null) return false;
+            // Unity overloads == null on the ExtrasPlugin singleton
+            if (ExtrasPlugin.Instance == null || attack == null) return false;
             var weapon = attack.GetWeapon();
             if (weapon == null || weapon.m_shared == null || weapon.m_shared.m_name != ExtrasPlugin.StaffName) return false;
             player = FCharacter.GetValue(attack) as Player;
